@@ -456,7 +456,7 @@ namespace Elvovik.RfsShllDrive
                 }
             }
 
-            List<string> paths = GetPaths(e);
+            List<string> paths = RemoveSpecialFolder(GetPaths(e));
             // A drop counts as internal when its first source path lies under the root folder, and
             // the whole batch is judged by that one path. For example, if the root is C:\R, then
             // C:\R\a.txt is internal.
