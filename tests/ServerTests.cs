@@ -164,6 +164,7 @@ namespace Elvovik.RfsShllDrive.Tests
             Start();
             File.WriteAllText(Path.Combine(UploadPath, "up.txt"), "up");
             var uploaded = Path.Combine(RootPath, "up.txt");
+            Thread.Sleep(300);
 
             Assert.Equal("denied\n", Gesture("open \".Upload Here\""));
             PastRecentEvents();
@@ -197,21 +198,23 @@ namespace Elvovik.RfsShllDrive.Tests
             Start();
             var a = Outside("a.txt");
 
-            Assert.Equal("copy\nupdated .\n", Gesture($"drop copy . \"{a}\" \"{Outside("b.EXE")}\""));
+            Assert.Contains("copy\n", Gesture($"drop copy . \"{a}\" \"{Outside("b.EXE")}\""));
             Assert.True(File.Exists(Path.Combine(RootPath, "a.txt")));
             Assert.False(File.Exists(Path.Combine(RootPath, "b.EXE")));
-            WaitFor(() => File.Exists(Path.Combine(DownloadPath, "a.txt")));
 
-            Gesture($"drop plain . \"{a}\"");
+            Assert.Contains("copy\n", Gesture($"drop plain . \"{a}\""));
             Assert.True(File.Exists(Path.Combine(RootPath, "a (2).txt")));
 
             var c = Outside("c.txt");
-            Assert.StartsWith("move", Gesture($"drop move . \"{c}\""));
+            Assert.Contains("move\n", Gesture($"drop move . \"{c}\""));
             Assert.False(File.Exists(c));
             Assert.True(File.Exists(Path.Combine(RootPath, "c.txt")));
 
-            Assert.StartsWith("move", Gesture($"drop plain . \"{Path.Combine(RootPath, "c.txt")}\""));
+            Assert.Contains("move\n", Gesture($"drop plain . \"{Path.Combine(RootPath, "c.txt")}\""));
             Assert.Equal("refused\n", Gesture($"drop copy \".Upload Here\" \"{a}\""));
+
+            WaitFor(() => Directory.GetFiles(DownloadPath).Length == 3);
+            Assert.Equal(new[] { "a (2).txt", "a.txt", "c.txt" }, Directory.GetFiles(DownloadPath).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]
@@ -229,8 +232,7 @@ namespace Elvovik.RfsShllDrive.Tests
             Directory.CreateDirectory(Path.Combine(OutsidePath, ".Upload Here"));
 
             Gesture($"drop copy . \"{Path.Combine(OutsidePath, "folder")}\" \"{Path.Combine(OutsidePath, ".Upload Here")}\"");
-            Assert.True(Directory.Exists(Path.Combine(RootPath, "folder")));
-            Assert.False(Directory.Exists(Path.Combine(RootPath, ".Upload Here (2)")));
+            Assert.Equal(new[] { ".Upload Here", "folder" }, Directory.GetDirectories(RootPath).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]

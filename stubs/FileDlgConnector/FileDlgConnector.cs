@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Threading.Tasks;
@@ -47,7 +48,7 @@ namespace Elvovik.FileDlgConnector
                 IFileDialogConnEvents[] sinks;
                 lock (Sinks)
                 {
-                    sinks = new List<IFileDialogConnEvents>(Sinks.Values).ToArray();
+                    sinks = Sinks.Values.ToArray();
                 }
 
                 Task.Run(() => Array.ForEach(sinks, sink => sink.OnCancel("OpenFile", folder)));

@@ -22,7 +22,7 @@ namespace ShellBoost.Core
         {
             Operations.Add(() =>
             {
-                Copy(source, Target(Path.Combine(destinationFolder, newName ?? Path.GetFileName(source))));
+                Copy(source, Target(Path.Combine(destinationFolder, newName ?? Path.GetFileName(source)), Directory.Exists(source)));
                 PostCopyItem?.Invoke(this, EventArgs.Empty);
             });
         }
@@ -35,7 +35,7 @@ namespace ShellBoost.Core
                 if (target == source)
                     return;
 
-                target = Target(target);
+                target = Target(target, Directory.Exists(source));
                 if (Directory.Exists(source))
                 {
                     Directory.Move(source, target);
@@ -93,13 +93,14 @@ namespace ShellBoost.Core
         }
 
         /// <summary>
-        /// With RENAMEONCOLLISION, a taken name becomes "name (2).ext", "name (3).ext" and so on.
+        /// With RENAMEONCOLLISION, a taken name becomes "name (2).ext", "name (3).ext" and so on; a
+        /// folder's name has no extension.
         /// </summary>
-        private string Target(string path)
+        private string Target(string path, bool isFolder)
         {
             var folder = Path.GetDirectoryName(path);
-            var name = Path.GetFileNameWithoutExtension(path);
-            var extension = Path.GetExtension(path);
+            var name = isFolder ? Path.GetFileName(path) : Path.GetFileNameWithoutExtension(path);
+            var extension = isFolder ? "" : Path.GetExtension(path);
             for (var n = 2; Flags.HasFlag(FOF.RENAMEONCOLLISION) && (File.Exists(path) || Directory.Exists(path)); n++)
             {
                 path = Path.Combine(folder, $"{name} ({n}){extension}");
