@@ -61,9 +61,8 @@ namespace Elvovik.RfsShllDrive
 
         private static string GetDLLDir()
         {            
-            // A relative path, so the library is looked up from the process's current working
-            // directory, not from this assembly's folder.
-            return ".";
+            // This assembly's folder, so the library is never looked up from the working directory.
+            return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
         }           
 
     }
