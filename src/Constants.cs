@@ -23,7 +23,7 @@ namespace Elvovik.RfsShllDrive
         }
         
         /// <summary>
-        /// Only the Save path acts on Cancelled; RunAction never sets it itself.
+        /// RunAction sets Cancelled when the connector fails an open or a save, or the user cancels.
         /// </summary>
         public enum ActionState : ushort
         {

@@ -169,9 +169,8 @@ namespace Elvovik.RfsShllDrive
         }
 
         /// <summary>
-        /// Handles only the first queued item on each pass, every 300 ms. An item that never
-        /// completes, such as a file that stays locked, is retried forever and blocks every item
-        /// behind it.
+        /// Handles every queued item on each pass, every 300 ms, so an item that is retried, such
+        /// as a file that stays locked, blocks none behind it.
         /// </summary>
         private void Consumer()
         {
@@ -185,7 +184,7 @@ namespace Elvovik.RfsShllDrive
                         if (HasLog) Log.Info($"FileActionsMgrThread.Consumer FActionsQueue.Count: {FActionsQueue.Count}");
                         // RunAction runs while the lock is held, so enqueue calls block for as
                         // long as a connector call takes.
-                        RunAction(FActionsQueue.Values.First());
+                        foreach (var item in FActionsQueue.Values.ToList()) RunAction(item);
                     }
 
 
@@ -226,13 +225,18 @@ namespace Elvovik.RfsShllDrive
                                 }
                                 item.ActionState = FileActionConstants.ActionState.Completed;
                             }
+                            else
+                            {
+                                // The user cancelled the dialog, or it failed: it is not reopened.
+                                item.ActionState = FileActionConstants.ActionState.Cancelled;
+                            }
 
                         }
 
-                        if (item.ActionState == FileActionConstants.ActionState.Completed)
+                        if (item.ActionState == FileActionConstants.ActionState.Cancelled || item.ActionState == FileActionConstants.ActionState.Completed)
                         {
-                            // Completed opens stay in the queue until 2 s after they were added,
-                            // which suppresses duplicate requests in that window.
+                            // Completed or cancelled opens stay in the queue until 2 s after they
+                            // were added, which suppresses duplicate requests in that window.
                             if ((DateTime.Now - item.AddedDT).TotalSeconds > 2)
                             {
                                 if (HasLog) Log.Info($"FActionsQueue item Removed ({item.FileName})");
@@ -273,6 +277,8 @@ namespace Elvovik.RfsShllDrive
                                 else
                                 {
                                     saveRes = item.Connector.SaveFile(item.FileName);
+                                    // A failed send is not retried.
+                                    if (!saveRes) item.ActionState = FileActionConstants.ActionState.Cancelled;
                                 }
                                 if (saveRes)
                                 {
@@ -308,7 +314,8 @@ namespace Elvovik.RfsShllDrive
         {
             try
             {
-                using (var st = System.IO.File.Open(fileName, System.IO.FileMode.Open))
+                // Read access is enough to find a lock, and a read-only file still opens.
+                using (var st = System.IO.File.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
                 {
                 }
             }

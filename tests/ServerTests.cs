@@ -133,6 +133,25 @@ namespace Elvovik.RfsShllDrive.Tests
         }
 
         [Fact]
+        public void ACancelledOpenOrALockedFileHoldsUpNoLaterRequest()
+        {
+            Start();
+            var locked = Path.Combine(RootPath, "locked.txt");
+            File.WriteAllText(Path.Combine(RootPath, "report.txt"), "report");
+
+            Assert.True(Server.OpenFromBrowser(RootPath, "0x0"));
+            using (new FileStream(locked, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                Server.SaveToBrowser(locked, "0x0");
+                Server.SaveToBrowser(Path.Combine(RootPath, "report.txt"), "0x0");
+                WaitFor(() => File.Exists(Path.Combine(DownloadPath, "report.txt")));
+            }
+
+            WaitFor(() => File.Exists(Path.Combine(DownloadPath, "locked.txt")));
+            WaitFor(() => Server.OpenFromBrowser(RootPath, "0x0"));
+        }
+
+        [Fact]
         public void BrowseListsFilesAndTheSpecialFolderOnly()
         {
             Start();

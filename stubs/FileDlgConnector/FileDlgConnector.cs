@@ -32,7 +32,7 @@ namespace Elvovik.FileDlgConnector
 
         /// <summary>
         /// FileName is "folder\*": the user uploads every file of the Upload folder into folder, or
-        /// cancels when there is none.
+        /// cancels (false) when there is none.
         /// </summary>
         public bool OpenFile(ref string FileName, string ToWndHex)
         {
@@ -54,7 +54,7 @@ namespace Elvovik.FileDlgConnector
                 Task.Run(() => Array.ForEach(sinks, sink => sink.OnCancel("OpenFile", folder)));
             }
 
-            return true;
+            return files.Length > 0;
         }
 
         public bool SaveFile(string FileName)
