@@ -130,7 +130,8 @@ namespace Elvovik.RfsShllDrive
         protected override void OnGetDataObjectEvent(object sender, GetDataObjectEventArgs e)
         {
             // The selection is stored so that the async delete in OnMenuInvoke can read it later.
-            // If the menu fires before any data object request, this is still null.
+            // If the menu fires before any data object request, this is still null and the
+            // command is left to the base handling.
             SelectedItems = e.Items;
 
             // Only files get a shell data object added. Folders are left to the base handling.
@@ -311,7 +312,7 @@ namespace Elvovik.RfsShllDrive
 
             // Command id -1 is handled here as a delete of the stored selection, run off the shell
             // thread. The shell gets success right away, before the delete has actually run.
-            if ((int)e.Command == -1)
+            if ((int)e.Command == -1 && SelectedItems != null)
             {
                 e.HResult = 0;
 
@@ -415,12 +416,12 @@ namespace Elvovik.RfsShllDrive
 
         private string GetLongPath(string path)
         {
-            // The buffer holds 255 characters. If the call fails, or the long form is longer than
-            // that, the result is zero and the original path is returned.
+            // The buffer holds 255 characters. If the call fails (zero), or the long form needs a
+            // bigger buffer (its size), the original path is returned.
             StringBuilder longPath = new StringBuilder(255);
             int result = NativeMethods.GetLongPathName(path, longPath, longPath.Capacity);
 
-            if(result == 0)
+            if(result == 0 || result >= longPath.Capacity)
             {
                 return path;
             }
@@ -459,8 +460,8 @@ namespace Elvovik.RfsShllDrive
             List<string> paths = RemoveSpecialFolder(GetPaths(e));
             // A drop counts as internal when its first source path lies under the root folder, and
             // the whole batch is judged by that one path. For example, if the root is C:\R, then
-            // C:\R\a.txt is internal.
-            var IsInternal = paths.Count > 0 && paths[0].StartsWith(Root.FileSystemPath);
+            // C:\R\a.txt is internal, and C:\R2\a.txt is not.
+            var IsInternal = paths.Count > 0 && paths[0].StartsWith(Root.FileSystemPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar);
 
             // the bit 4 mean the keyState is Shift , the bit 8 mean Ctrl
             if ((e.KeyState & 4) == 4 && e.AllowedEffect.HasFlag(DragDropEffects.Move)) // Move , change to MOVE from link,
@@ -624,9 +625,8 @@ namespace Elvovik.RfsShllDrive
                 string[] exts = (FolderServer as DriveServer).Cfg.BlockedFileExt.Replace("*", "").Split(new char[] { ',', ';' });
                 foreach (var ext in exts)
                 {
-                    // Entries are not trimmed, so a space after a separator stops that entry from
-                    // matching.
-                    if (string.Equals(Path.GetExtension(fileName), ext, StringComparison.OrdinalIgnoreCase))
+                    // Entries are trimmed, so "*.exe; *.bat" blocks ".bat" too.
+                    if (string.Equals(Path.GetExtension(fileName), ext.Trim(), StringComparison.OrdinalIgnoreCase))
                         return true;
                 }
                 return false;

@@ -213,7 +213,7 @@ namespace Elvovik.RfsShllDrive.Tests
         [Fact]
         public void DropCopiesOrMovesAllowedFilesAndSendsThemToTheBrowser()
         {
-            Set("BlockedFiles", "*.exe");
+            Set("BlockedFiles", "*.bat; *.exe");
             Start();
             var a = Outside("a.txt");
 
@@ -274,6 +274,7 @@ namespace Elvovik.RfsShllDrive.Tests
             File.WriteAllText(Path.Combine(RootPath, "a.txt"), "a");
             File.WriteAllText(Path.Combine(RootPath, "c.txt"), "c");
 
+            Assert.Equal("", Gesture("delete"));
             Assert.Equal("selected a.txt c.txt\nupdated .\n", Gesture("delete a.txt c.txt"));
 
             Assert.Equal(".Upload Here/\n", Gesture("list"));

@@ -122,10 +122,14 @@ namespace ShellBoost.Core
 
                 case "delete":
                     var selection = words.Skip(1).Select(Item).ToList();
-                    var data = new GetDataObjectEventArgs { Items = selection };
-                    selection[0].Parent.OnGetDataObjectEvent(Server, data);
-                    Print("selected " + string.Join(" ", data.DataObjects.Select(d => Path.GetFileName(d.Path))));
-                    selection[0].Parent.OnMenuInvoke(new ShellMenuInvokeEventArgs { Command = -1 });
+                    if (selection.Count > 0)
+                    {
+                        var data = new GetDataObjectEventArgs { Items = selection };
+                        selection[0].Parent.OnGetDataObjectEvent(Server, data);
+                        Print("selected " + string.Join(" ", data.DataObjects.Select(d => Path.GetFileName(d.Path))));
+                    }
+
+                    (selection.FirstOrDefault()?.Parent ?? Server.RootFolder).OnMenuInvoke(new ShellMenuInvokeEventArgs { Command = -1 });
                     break;
 
                 case "remove":
