@@ -20,6 +20,11 @@ namespace Elvovik.RfsShllDrive
         /// the server is stopped.
         /// </summary>
         static bool isClosing = false;
+        /// <summary>
+        /// Set once Main has stopped the server and cleaned up; Windows ends the process as soon as
+        /// the handler returns from a close, logoff or shutdown event.
+        /// </summary>
+        static ManualResetEvent isClosed = new ManualResetEvent(false);
         public static bool IsDevParam = false;
         public static RegistrationMode RegMode;
         public static bool ForceUserMode = false;
@@ -65,10 +70,12 @@ namespace Elvovik.RfsShllDrive
                     break;
                 case NativeMethods.CtrlTypes.CTRL_CLOSE_EVENT:
                     isClosing = true;
+                    isClosed.WaitOne();
                     break;
                 case NativeMethods.CtrlTypes.CTRL_LOGOFF_EVENT:
                 case NativeMethods.CtrlTypes.CTRL_SHUTDOWN_EVENT:
                     isClosing = true;
+                    isClosed.WaitOne();
                     break;
             }
             return (true);
@@ -153,6 +160,7 @@ namespace Elvovik.RfsShllDrive
             // A missing value defaults to 0, which means not registered; a non-numeric value makes
             // int.Parse throw.
             object val = key.GetValue(HKLM_registration_key_name, 0);
+            key.Close();
             if (val == null)
                 return true;
             return (int.Parse(val.ToString()) != 1);
@@ -208,6 +216,7 @@ namespace Elvovik.RfsShllDrive
                 targetDir_x64 = x64_dir;
 
                 if (log != null) log.Trace($"GetTargetDirs TargetDir_x32: {x32_dir}, TargetDir_x32: {x64_dir}");
+                location_key.Close();
 
                 return (true);
             }
@@ -482,7 +491,14 @@ namespace Elvovik.RfsShllDrive
                 if (IsDevParam) pParams += "-dev ";
                 pParams += "-r ";
                 if (config.HasLog) s.Trace("NOT IsRegistered CreateProcess with params: " + pParams);
-                LaunchRegisters(pParams, config.HasLog ? s : null);
+                try
+                {
+                    LaunchRegisters(pParams, config.HasLog ? s : null);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // The user cancelled the elevation prompt: the drive is served all the same.
+                }
             }
 
             // Only the first process per session keeps running. A second one just logs and exits.
@@ -554,6 +570,7 @@ namespace Elvovik.RfsShllDrive
             }
 
             if (config.HasLog) s.Trace($"Closed");
+            isClosed.Set();
         }
 
         private static void OnLicensing(object sender, LicensingEventArgs e)
