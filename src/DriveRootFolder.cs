@@ -61,8 +61,7 @@ namespace Elvovik.RfsShllDrive
             {
                 // The special folder shows the icon that DriveServer writes into icons.dll,
                 // selected by resource id 100 through the negative index.
-                string IconsDllPath = server.IconsDllPath;
-                this.Thumbnail = new ShellThumbnail(IconsDllPath, -100);
+                this.Thumbnail = new ShellThumbnail(server.IconsDllPath, -DriveServer.AttributeIconIndex);
                 SetSpecialFolderCanActions(this);
             }
             else
@@ -82,8 +81,7 @@ namespace Elvovik.RfsShllDrive
         {
             if((this.FolderServer != null) && ((DriveServer)this.FolderServer).IsSpecialFolder(info.FullName))
             {
-                string IconsDllPath = ((DriveServer)this.FolderServer).IconsDllPath;
-                this.Thumbnail = new ShellThumbnail(IconsDllPath, -100);
+                this.Thumbnail = new ShellThumbnail(((DriveServer)this.FolderServer).IconsDllPath, -DriveServer.AttributeIconIndex);
                 SetSpecialFolderCanActions(this);
             }
             else
@@ -107,8 +105,7 @@ namespace Elvovik.RfsShllDrive
         {
             if ((this.FolderServer != null) && ((DriveServer)this.FolderServer).IsSpecialFolder(this.FileSystemPath))
             {
-                string IconsDllPath = ((DriveServer)this.FolderServer).IconsDllPath;
-                this.Thumbnail = new ShellThumbnail(IconsDllPath, -100);
+                this.Thumbnail = new ShellThumbnail(((DriveServer)this.FolderServer).IconsDllPath, -DriveServer.AttributeIconIndex);
                 SetSpecialFolderCanActions(this);
             }
             else

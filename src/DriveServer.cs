@@ -68,7 +68,7 @@ namespace Elvovik.RfsShllDrive
             if (Cfg.HasCustomRootFolder && Directory.Exists(Cfg.CustomRootFolder))
                 RootDir = new DirectoryInfo(Cfg.CustomRootFolder);
             else 
-                RootDir = new DirectoryInfo(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), this.GetType().Namespace), "WebBridge" + sinkID));
+                RootDir = new DirectoryInfo(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), this.GetType().Namespace), Constants.RootDriveFolderName + sinkID));
 
             if (RootDir.Exists)
             {
@@ -110,7 +110,7 @@ namespace Elvovik.RfsShllDrive
             if (!System.IO.File.Exists(IconsDllPath))
             {
                 string resourceName = typeof(Program)
-                    .Namespace + ".Resources.SpecialFolder.ico";
+                    .Namespace + ".Resources." + Constants.SpecialFolderIconName;
 
                 IconUtilities.SaveAsDll(
                     Assembly.GetExecutingAssembly(),
@@ -195,7 +195,7 @@ namespace Elvovik.RfsShllDrive
             if (Cfg.HasCustomSpecialFolderName)
                 return Cfg.CustomSpecialFolderName;
             else
-                return ".Upload Here";
+                return Constants.SpecialFolderName;
         }
 
         /// <summary>
