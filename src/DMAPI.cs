@@ -200,7 +200,7 @@ namespace Elvovik.RfsShllDrive
 
         private bool RunAction(FileActionsMgrItem item)
         {
-            if (HasLog) Log.Trace($"FileActionsMgrThread.RunAction ActionType: {item.ActionType.ToString()}, ActionState: {item.ActionState.ToString()}, fileName: {item.FileName}");
+            if (HasLog) Log.Trace($"FileActionsMgrThread.RunAction ActionType: {item.ActionType}, ActionState: {item.ActionState}, fileName: {item.FileName}");
 
             if (item.ActionState == FileActionConstants.ActionState.None)
             {
@@ -300,7 +300,7 @@ namespace Elvovik.RfsShllDrive
                         break;
                     }
             }
-            if (HasLog) Log.Trace($"FileActionsMgrThread.RunAction END ActionType: {item.ActionType.ToString()}, ActionState: {item.ActionState.ToString()}, fileName: {item.FileName}");
+            if (HasLog) Log.Trace($"FileActionsMgrThread.RunAction END ActionType: {item.ActionType}, ActionState: {item.ActionState}, fileName: {item.FileName}");
             return (true);
 
         }

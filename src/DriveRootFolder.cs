@@ -189,18 +189,12 @@ namespace Elvovik.RfsShllDrive
 
         protected override ShellItem GetItem(string displayName)
         {
-            var tmp = base.GetItem(displayName);
-            if (tmp != null) return tmp;
-
-            return null;
+            return base.GetItem(displayName);
         }
 
         public override ShellItem GetItem(ShellItemId id)
         {
-            var tmp = base.GetItem(id);
-            if (tmp != null) return tmp;
-
-            return null;
+            return base.GetItem(id);
         }
         public override bool TryGetPropertyValue(PropertyKey key, out object value)
         {
@@ -284,7 +278,7 @@ namespace Elvovik.RfsShllDrive
         protected override void OnOperate(ShellOperationEventArgs e)
         {
             if (FolderServer != null && (FolderServer as DriveServer).Cfg.HasLog)
-                (FolderServer as DriveServer).Log.Info($"OnOperate (DriveRootFolder): {e.Operation.ToString()}");
+                (FolderServer as DriveServer).Log.Info($"OnOperate (DriveRootFolder): {e.Operation}");
 
             // The special upload folder can never be deleted through a shell operation. The
             // request is answered with access denied.
@@ -305,7 +299,7 @@ namespace Elvovik.RfsShllDrive
         protected override void OnMenuInvoke(ShellMenuInvokeEventArgs e)
         {
             if (FolderServer != null && (FolderServer as DriveServer).Cfg.HasLog)
-                (FolderServer as DriveServer).Log.Info($"OnMenuInvoke (DriveRootFolder): {e.Command.ToString()}");
+                (FolderServer as DriveServer).Log.Info($"OnMenuInvoke (DriveRootFolder): {e.Command}");
 
             // Command id -1 is handled here as a delete of the stored selection, run off the shell
             // thread. The shell gets success right away, before the delete has actually run.
@@ -446,11 +440,11 @@ namespace Elvovik.RfsShllDrive
             string targetPath;
             if (FolderServer != null && (FolderServer as DriveServer).Cfg.HasLog && e.Type == DragDropTargetEventType.Drop)
             {
-                (FolderServer as DriveServer).Log.Info($"OnDragDropTarget (DriveRootFolder) Type: {e.Type.ToString()}");
+                (FolderServer as DriveServer).Log.Info($"OnDragDropTarget (DriveRootFolder) Type: {e.Type}");
 
                 foreach (var t in e.DataObject)
                 {
-                    (FolderServer as DriveServer).Log.Info($" format ({t.Name}) Type: ({t.GetType().ToString()}) Value: ({t.ConvertedData})");
+                    (FolderServer as DriveServer).Log.Info($" format ({t.Name}) Type: ({t.GetType()}) Value: ({t.ConvertedData})");
                 }
             }
 

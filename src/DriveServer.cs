@@ -165,7 +165,7 @@ namespace Elvovik.RfsShllDrive
                     // a recent create, mkdir or right-click event.
                     if( NativeMethods.GetWindowClassFromCursorCurrentPos() != "SysTreeView32")
                     {
-                        if (Cfg.HasLog) Log.Trace($"OnFolderInit: DisplayName: {e.Folder.DisplayName}, FileSystemPath: {e.Folder.FileSystemPath}, CurrentThread: {Thread.CurrentThread.ManagedThreadId.ToString()}, WndClass: {NativeMethods.GetWindowClassFromCursorCurrentPos()}");
+                        if (Cfg.HasLog) Log.Trace($"OnFolderInit: DisplayName: {e.Folder.DisplayName}, FileSystemPath: {e.Folder.FileSystemPath}, CurrentThread: {Thread.CurrentThread.ManagedThreadId}, WndClass: {NativeMethods.GetWindowClassFromCursorCurrentPos()}");
 
                         if (!ChangeNotifierManager.HasEvent(new SHCNE[] { SHCNE.SHCNE_CREATE, SHCNE.SHCNE_MKDIR, SHCNE.SHCNE_EXTENDED_EVENT }, DateTime.Now, null))
                         {

@@ -388,7 +388,7 @@ namespace Elvovik.RfsShllDrive
             // Needed for proper server shutdown.
             NativeMethods.SetConsoleCtrlHandler(new NativeMethods.HandlerRoutine(ConsoleCtrlCheck), true);
 
-            Console.WriteLine(Assembly.GetExecutingAssembly().GetName().Name.ToString());
+            Console.WriteLine(Assembly.GetExecutingAssembly().GetName().Name);
             Console.WriteLine("version: " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
             Console.WriteLine("Is64BitProcess: {0}", Environment.Is64BitProcess);
             Console.WriteLine("IsWindowsServer: {0}", NativeMethods.IsWindowsServer());
@@ -431,9 +431,9 @@ namespace Elvovik.RfsShllDrive
             {
                 RegMode = ForceUserMode ? RegistrationMode.UserRegistration : RegistrationMode.SystemRegistration;
 
-                Console.WriteLine("RegistrationMode: " + RegMode.ToString());
+                Console.WriteLine("RegistrationMode: " + RegMode);
 
-                if (config.HasLog) s.Trace("-r FMustRegister RegMode: " + RegMode.ToString());
+                if (config.HasLog) s.Trace("-r FMustRegister RegMode: " + RegMode);
 
                 ShellFolderServer.RegisterNativeDll(RegMode);
 
@@ -466,9 +466,9 @@ namespace Elvovik.RfsShllDrive
 
                 RegMode = ForceUserMode ? RegistrationMode.UserRegistration : RegistrationMode.SystemRegistration;
 
-                Console.WriteLine("RegistrationMode: " + RegMode.ToString());
+                Console.WriteLine("RegistrationMode: " + RegMode);
 
-                if (config.HasLog) s.Trace("-u FMustUnregister RegMode: " + RegMode.ToString());
+                if (config.HasLog) s.Trace("-u FMustUnregister RegMode: " + RegMode);
 
                 ShellFolderServer.UnregisterNativeDll(RegMode);
 
@@ -515,8 +515,8 @@ namespace Elvovik.RfsShllDrive
             WaitForExplorer(60000, 1000);
             if (config.HasLog) s.Trace($"End to WaitForExplorer: {DateTime.Now}");
 
-            if (config.HasLog) s.Trace("RegistrationMode: " + RegMode.ToString());
-            Console.WriteLine("RegistrationMode: " + RegMode.ToString());
+            if (config.HasLog) s.Trace("RegistrationMode: " + RegMode);
+            Console.WriteLine("RegistrationMode: " + RegMode);
 
             try
             {
@@ -616,7 +616,7 @@ namespace Elvovik.RfsShllDrive
         {
             var sessionId = Process.GetCurrentProcess().SessionId;
 
-            string instance_mtx_name = SERVER_MUTEX_NAME + sessionId.ToString();
+            string instance_mtx_name = SERVER_MUTEX_NAME + sessionId;
             OneInstanceMutex = new Mutex(true,instance_mtx_name);
             // Owning it through the constructor and again here counts as two acquisitions, while
             // the shutdown path releases it only once.
@@ -643,11 +643,10 @@ namespace Elvovik.RfsShllDrive
                 return null;
 
             int length = 0;
-            string name = string.Empty;
             NativeMethods.GetUserObjectInformation(desktopHandle, 2, IntPtr.Zero, 0, ref length);
             IntPtr ptrName = Marshal.AllocHGlobal(length);
             var success = NativeMethods.GetUserObjectInformation(desktopHandle, 2, ptrName, length, ref length);
-            name = Marshal.PtrToStringAnsi(ptrName); 
+            var name = Marshal.PtrToStringAnsi(ptrName);
             Marshal.FreeHGlobal(ptrName);
 
             return (success ? name : null);
