@@ -263,7 +263,7 @@ namespace Elvovik.RfsShllDrive
                                     if (HasLog) Log.Info($"FileActionsMgrThread.RunAction Save: file is not exists, not sent. (Marked like completed)");
                                 }
                                 else
-                                if (IsRfsTranferFile(item.FileName))
+                                if (IsRfsTransferFile(item.FileName))
                                 {
                                     saveRes = true;
                                     if (HasLog) Log.Info($"FileActionsMgrThread.RunAction Save: file is Rfs temporal file, not sent. (Marked like completed)");
@@ -328,7 +328,7 @@ namespace Elvovik.RfsShllDrive
             return (false);
         }
 
-        private bool IsRfsTranferFile(string fileName)
+        private bool IsRfsTransferFile(string fileName)
         {
             // The comparison is ordinal and case-sensitive, so ".FSDOWNLOAD" does not match.
             return (string.Equals(System.IO.Path.GetExtension(fileName), Constants.TFS_TEMP_FILE_EXT));

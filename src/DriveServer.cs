@@ -61,14 +61,14 @@ namespace Elvovik.RfsShllDrive
             if (Cfg.HasLog) Log.Trace("Constructor ThinDlgShellFolderServer");
             SessionID = sessionID;
             if (Cfg.HasLog)Log.Info($"SessionID: {sessionID}");
-            var sinkID = string.Empty;
+            var sessionSuffix = string.Empty;
             if (SessionID != string.Empty)
-                sinkID = "_" + SessionID;
+                sessionSuffix = "_" + SessionID;
 
             if (Cfg.HasCustomRootFolder && Directory.Exists(Cfg.CustomRootFolder))
                 RootDir = new DirectoryInfo(Cfg.CustomRootFolder);
             else 
-                RootDir = new DirectoryInfo(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), this.GetType().Namespace), Constants.RootDriveFolderName + sinkID));
+                RootDir = new DirectoryInfo(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), this.GetType().Namespace), Constants.RootDriveFolderName + sessionSuffix));
 
             if (RootDir.Exists)
             {

@@ -356,10 +356,10 @@ namespace Elvovik.RfsShllDrive
         {
             
             var config = new Config();
-            SimpleLogger s = null;
+            SimpleLogger log = null;
             if (config.HasLog)
             {
-                s = new SimpleLogger(config.LogPath);
+                log = new SimpleLogger(config.LogPath);
             }
 
             Dictionary<String, String> pars = new Dictionary<String, String>();
@@ -375,7 +375,7 @@ namespace Elvovik.RfsShllDrive
                     pars.Add(arr[0], String.Empty);
             }
 
-            if (config.HasLog) s.Trace($"Starting with params: {string.Join(",",args)}");
+            if (config.HasLog) log.Trace($"Starting with params: {string.Join(",",args)}");
 
             IsDevParam = pars.Keys.Contains("dev");
 
@@ -397,25 +397,25 @@ namespace Elvovik.RfsShllDrive
 
             if (config.HasLog)
             {
-                s.Info($"PID: {Process.GetCurrentProcess().Id}");
-                s.Info($"SessionID: {Process.GetCurrentProcess().SessionId}");
-                s.Info($"UserName: {Process.GetCurrentProcess().StartInfo.EnvironmentVariables["USERNAME"]}");
-                s.Info($"Is64BitProcess: {Environment.Is64BitProcess}");
-                s.Info($"IsWindowsServer: {NativeMethods.IsWindowsServer()}");
-                s.Info($"Is64BitOperatingSystem: {Environment.Is64BitOperatingSystem}");
+                log.Info($"PID: {Process.GetCurrentProcess().Id}");
+                log.Info($"SessionID: {Process.GetCurrentProcess().SessionId}");
+                log.Info($"UserName: {Process.GetCurrentProcess().StartInfo.EnvironmentVariables["USERNAME"]}");
+                log.Info($"Is64BitProcess: {Environment.Is64BitProcess}");
+                log.Info($"IsWindowsServer: {NativeMethods.IsWindowsServer()}");
+                log.Info($"Is64BitOperatingSystem: {Environment.Is64BitOperatingSystem}");
 
                 var tid = NativeMethods.GetCurrentThreadId();
                 var desktopHandle = NativeMethods.GetThreadDesktop(tid);
-                s.Info($"Desktop: {GetDesktopName(desktopHandle)}");
+                log.Info($"Desktop: {GetDesktopName(desktopHandle)}");
             }
 
             Console.WriteLine();
 
-            String _sesID = "";
+            String sessionID = "";
             // TryGetValue sets the value to null when the key is missing, hence the reset to
             // empty.
-            pars.TryGetValue("SessionID", out _sesID);
-            if (_sesID == null) _sesID = "";
+            pars.TryGetValue("SessionID", out sessionID);
+            if (sessionID == null) sessionID = "";
 
             // Our predefined modes
 
@@ -433,7 +433,7 @@ namespace Elvovik.RfsShllDrive
 
                 Console.WriteLine("RegistrationMode: " + RegMode);
 
-                if (config.HasLog) s.Trace("-r FMustRegister RegMode: " + RegMode);
+                if (config.HasLog) log.Trace("-r FMustRegister RegMode: " + RegMode);
 
                 ShellFolderServer.RegisterNativeDll(RegMode);
 
@@ -442,7 +442,7 @@ namespace Elvovik.RfsShllDrive
                     SetIsRegistered(true);
                 }
 
-                if (config.HasLog) s.Trace($"Registered.");
+                if (config.HasLog) log.Trace($"Registered.");
                 Console.WriteLine($"Registered.");
                 if (IsDevParam) Thread.Sleep(2000);
                 return;
@@ -452,15 +452,15 @@ namespace Elvovik.RfsShllDrive
                 // This unregisters only while the machine marker says "registered". It first
                 // starts the other bitness with "-u", then unregisters itself.
                 bool needToRegister = NeedToRegister();
-                if (config.HasLog) s.Trace($"NeedToRegister: {needToRegister}.--- si es falso debo crear el otro proceso.");
+                if (config.HasLog) log.Trace($"NeedToRegister: {needToRegister}.--- si es falso debo crear el otro proceso.");
                 if (!needToRegister)
                 {
-                    if (config.HasLog) s.Trace($"Need To UnRegister: Create Another Platform Process with params: -u");
-                    LaunchAnotherUnRegister("-u", config.HasLog ? s : null);
+                    if (config.HasLog) log.Trace($"Need To UnRegister: Create Another Platform Process with params: -u");
+                    LaunchAnotherUnRegister("-u", config.HasLog ? log : null);
                 }
                 else
                 {
-                    if (config.HasLog) s.Trace($"Not NeedToRegister: Exit.");
+                    if (config.HasLog) log.Trace($"Not NeedToRegister: Exit.");
                     return;
                 }
 
@@ -468,7 +468,7 @@ namespace Elvovik.RfsShllDrive
 
                 Console.WriteLine("RegistrationMode: " + RegMode);
 
-                if (config.HasLog) s.Trace("-u FMustUnregister RegMode: " + RegMode);
+                if (config.HasLog) log.Trace("-u FMustUnregister RegMode: " + RegMode);
 
                 ShellFolderServer.UnregisterNativeDll(RegMode);
 
@@ -477,7 +477,7 @@ namespace Elvovik.RfsShllDrive
                     SetIsRegistered(false);
                 }
 
-                if (config.HasLog) s.Trace($"Unregistered.");
+                if (config.HasLog) log.Trace($"Unregistered.");
                 Console.WriteLine($"Unregistered.");
                 if (IsDevParam) Thread.Sleep(2000);
                 return;
@@ -490,10 +490,10 @@ namespace Elvovik.RfsShllDrive
                 string pParams = "";
                 if (IsDevParam) pParams += "-dev ";
                 pParams += "-r ";
-                if (config.HasLog) s.Trace("NOT IsRegistered CreateProcess with params: " + pParams);
+                if (config.HasLog) log.Trace("NOT IsRegistered CreateProcess with params: " + pParams);
                 try
                 {
-                    LaunchRegisters(pParams, config.HasLog ? s : null);
+                    LaunchRegisters(pParams, config.HasLog ? log : null);
                 }
                 catch (System.ComponentModel.Win32Exception)
                 {
@@ -502,25 +502,25 @@ namespace Elvovik.RfsShllDrive
             }
 
             // Only the first process per session keeps running. A second one just logs and exits.
-            if (ImRunning(config.HasLog ? s : null)) 
+            if (ImRunning(config.HasLog ? log : null)) 
             {
-                if (config.HasLog) s.Trace($"ImRunning PID: {Process.GetCurrentProcess().Id} SessionID: {Process.GetCurrentProcess().SessionId} - End.");
+                if (config.HasLog) log.Trace($"ImRunning PID: {Process.GetCurrentProcess().Id} SessionID: {Process.GetCurrentProcess().SessionId} - End.");
                 Console.WriteLine($"ImRunning PID: {Process.GetCurrentProcess().Id} SessionID: {Process.GetCurrentProcess().SessionId} - End.");
                 return;
             }
 
-            if (config.HasLog) s.Trace($"Start to WaitForExplorer: {DateTime.Now}");
+            if (config.HasLog) log.Trace($"Start to WaitForExplorer: {DateTime.Now}");
             // Waits up to 60 s for the shell, plus 1 s when it had to wait, and then starts the
             // server either way.
             WaitForExplorer(60000, 1000);
-            if (config.HasLog) s.Trace($"End to WaitForExplorer: {DateTime.Now}");
+            if (config.HasLog) log.Trace($"End to WaitForExplorer: {DateTime.Now}");
 
-            if (config.HasLog) s.Trace("RegistrationMode: " + RegMode);
+            if (config.HasLog) log.Trace("RegistrationMode: " + RegMode);
             Console.WriteLine("RegistrationMode: " + RegMode);
 
             try
             {
-                using (var server = new DriveServer(_sesID, config, config.HasLog ? s : null))
+                using (var server = new DriveServer(sessionID, config, config.HasLog ? log : null))
                 {
                     try
                     {
@@ -534,13 +534,13 @@ namespace Elvovik.RfsShllDrive
                         Console.WriteLine();
                         Console.WriteLine("Started.");
 
-                        Run(config.HasLog ? s : null);
+                        Run(config.HasLog ? log : null);
 
                         server.Stop();
                     }
                     catch (Exception ex)
                     {
-                        if (config.HasLog) s.Error($"Exception: {ex.Message}.");
+                        if (config.HasLog) log.Error($"Exception: {ex.Message}.");
 
                         server.Stop();
                     }
@@ -550,7 +550,7 @@ namespace Elvovik.RfsShllDrive
             }
             finally
             {
-                if (config.HasLog) s.Info($"PID: {Process.GetCurrentProcess().Id} Stopped - End.");
+                if (config.HasLog) log.Info($"PID: {Process.GetCurrentProcess().Id} Stopped - End.");
                 if (IsDevParam)
                 {
                     Console.WriteLine("Stopped");
@@ -569,7 +569,7 @@ namespace Elvovik.RfsShllDrive
 
             }
 
-            if (config.HasLog) s.Trace($"Closed");
+            if (config.HasLog) log.Trace($"Closed");
             isClosed.Set();
         }
 
