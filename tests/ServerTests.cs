@@ -303,12 +303,20 @@ namespace Elvovik.RfsShllDrive.Tests
 
             Gesture("open \".Upload Here\"");
             Gesture("remove a.txt");
-            WaitFor(() => File.ReadAllText(logPath).Contains("FileActionsMgrThread.Cancel path: " + RootPath));
+            WaitFor(() => ReadLog().Contains("FileActionsMgrThread.Cancel path: " + RootPath));
 
-            var log = File.ReadAllText(logPath);
+            var log = ReadLog();
             Assert.Contains(" TRACE Constructor ThinDlgShellFolderServer", log);
             Assert.Contains(" INFO FileDialogConnector_OnCancel: Method: OpenFile", log);
             Assert.Contains(" INFO OnOperate (DriveRootFolder): Delete", log);
+
+            // Read as a log viewer does, sharing write access: a plain read makes the drive's
+            // concurrent log writes fail with a sharing violation.
+            string ReadLog()
+            {
+                using (var reader = new StreamReader(new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return reader.ReadToEnd();
+            }
         }
     }
 }
